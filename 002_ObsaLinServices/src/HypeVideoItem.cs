@@ -1,0 +1,20 @@
+using RalteZo;
+
+namespace ObsaLin.Services
+{
+    /// <summary>
+    /// One reportable video: where the file lives (under <c>MediaBaseFolder</c>) plus its
+    /// parsed naming fields (ADR-3).
+    /// </summary>
+    /// <param name="FilePath">Absolute path to the video file.</param>
+    /// <param name="Topic">Song/Playoffs/GameVideo/Other, from the file naming convention.</param>
+    /// <param name="IndividualTeam">Team abbreviation for GameVideo clips, otherwise null.</param>
+    /// <param name="Division">League division for GameVideo clips, otherwise null/Unknown.</param>
+    /// <param name="SourceSong">Normalized source song name, for reporting/debugging only.</param>
+    public sealed record HypeVideoItem(
+        string FilePath,
+        RalteZo.RestrictToTopicEnum Topic,
+        string? IndividualTeam,
+        RalteZo.DivisionIDEnum? Division,
+        string? SourceSong);
+}
