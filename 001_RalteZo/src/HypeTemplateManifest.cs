@@ -32,4 +32,15 @@ namespace RalteZo
         [JsonPropertyName("templates")]
         public List<HypeTemplateEntry> Templates { get; set; } = new List<HypeTemplateEntry>();
     }
+
+    /// <summary>One published Hype video template.</summary>
+    public class HypeTemplateEntry
+    {
+        [JsonPropertyName("name")]
+        public string Name { get; set; } = "";
+
+        /// <summary>Package file name, relative to <see cref="HypeTemplateManifest.BaseUrl"/>.</summary>
+        [JsonPropertyName("file")]
+        public string File { get; set; } = "";
+    }
 }

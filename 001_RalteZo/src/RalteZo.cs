@@ -423,7 +423,7 @@ namespace RalteZo {
                     if (IncludeThreadInfo)
                         msg = " ThreadID (" + Thread.CurrentThread.ManagedThreadId.ToString() + "." + Thread.CurrentThread.Name + "): " + msg;
 
-                    msg = "Error - " + MyEx.Message + Environment.NewLine;
+                    msg = msg + "Error - " + MyEx.Message + Environment.NewLine;
 
                     // The frames are walked from the outermost caller down to the frame that
                     // threw.
@@ -523,7 +523,7 @@ namespace RalteZo {
             {
                 // RandomNumberGenerator gives cryptographically strong indices. The upper bound is
                 // exclusive.
-                nm += letters.Substring(RandomNumberGenerator.GetInt32(1, letters.Length), 1);
+                nm += letters.Substring(RandomNumberGenerator.GetInt32(0, letters.Length), 1);
             }
             rndString = nm;
         }

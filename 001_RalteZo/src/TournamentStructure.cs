@@ -53,4 +53,11 @@ namespace RalteZo
         [JsonPropertyName("teams")]
         public List<TournamentTeam> Teams { get; set; } = new();
     }
+
+    /// <summary>A single team within a division.</summary>
+    public sealed class TournamentTeam
+    {
+        [JsonPropertyName("name")]
+        public string? Name { get; set; }
+    }
 }
