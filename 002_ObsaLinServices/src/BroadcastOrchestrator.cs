@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 
 namespace ObsaLin.Services
 {
+    using RalteZo = global::RalteZo.RalteZo;
+
     public sealed class BroadcastOrchestrator
     {
         // Safety margin for the music window: trim the estimated duration slightly so an
@@ -78,7 +80,7 @@ namespace ObsaLin.Services
             {
                 // Any other error ends the loop for good; it is logged without a message box and
                 // the broadcast stays stopped.
-                RalteZo.DebugLog("ObsaLin BroadcastOrchestrator stopped on an unhandled error.", ex, showMsgBox: false);
+                RalteZo.DebugLog("ObsaLin BroadcastOrchestrator stopped on an unhandled error.", ex);
             }
         }
 
@@ -106,7 +108,7 @@ namespace ObsaLin.Services
             IReadOnlyList<string> pages = _remoteContent.TvPageUrls;
             if (pages.Count == 0)
             {
-                RalteZo.DebugLog("ObsaLin /TV page cycle skipped: no pages discovered.", ex: null, showMsgBox: false);
+                RalteZo.DebugLog("ObsaLin /TV page cycle skipped: no pages discovered.");
                 return;
             }
 
@@ -140,7 +142,7 @@ namespace ObsaLin.Services
             IReadOnlyList<string> names = _remoteContent.PromoVideoPaths;
             if (names.Count == 0)
             {
-                RalteZo.DebugLog("ObsaLin promo skipped: no cached promo videos.", ex: null, showMsgBox: false);
+                RalteZo.DebugLog("ObsaLin promo skipped: no cached promo videos.");
                 return;
             }
 
@@ -153,7 +155,7 @@ namespace ObsaLin.Services
             string? url = _webDisplay.ToResourceUrl(occurrence);
             if (url is null)
             {
-                RalteZo.DebugLog($"ObsaLin promo '{occurrence}' could not be mapped to a resource URL (is PromoCachePath under the Resources folder?).", ex: null, showMsgBox: false);
+                RalteZo.DebugLog($"ObsaLin promo '{occurrence}' could not be mapped to a resource URL (is PromoCachePath under the Resources folder?).");
                 return;
             }
 
@@ -197,7 +199,7 @@ namespace ObsaLin.Services
             // period has run out.
             if (block.Count == 0)
             {
-                RalteZo.DebugLog("ObsaLin hype block skipped: no rested hype videos available.", ex: null, showMsgBox: false);
+                RalteZo.DebugLog("ObsaLin hype block skipped: no rested hype videos available.");
                 return;
             }
 
@@ -351,7 +353,7 @@ namespace ObsaLin.Services
             try { await _musicPlayer.OpenWindowAsync(windowEndUtc); }
             catch (Exception ex)
             {
-                RalteZo.DebugLog("ObsaLin could not start background music.", ex, showMsgBox: false);
+                RalteZo.DebugLog("ObsaLin could not start background music.", ex);
             }
         }
 
@@ -360,7 +362,7 @@ namespace ObsaLin.Services
             try { await _musicPlayer.CloseWindowAsync(); }
             catch (Exception ex)
             {
-                RalteZo.DebugLog("ObsaLin could not pause background music.", ex, showMsgBox: false);
+                RalteZo.DebugLog("ObsaLin could not pause background music.", ex);
             }
         }
 

@@ -2,6 +2,8 @@ using RalteZo;
 
 namespace ObsaLin.Services
 {
+    using RalteZo = global::RalteZo.RalteZo;
+
     /// <summary>
     /// One reportable video: where the file lives (under <c>MediaBaseFolder</c>) plus its
     /// parsed naming fields (ADR-3).

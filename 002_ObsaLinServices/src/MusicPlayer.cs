@@ -7,6 +7,8 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace ObsaLin.Services;
 
+using RalteZo = global::RalteZo.RalteZo;
+
 /// <summary>
 /// Plays the filtered music tracks in an HTML5 audio element hosted in a second WebView2
 /// ("audio.html"). Playback is gated on a break window: music starts when a break opens, and

@@ -4,6 +4,8 @@ using RalteZo;
 
 namespace ObsaLin.Services;
 
+using RalteZo = global::RalteZo.RalteZo;
+
 /// <summary>
 /// Owns an optional connection to an SMB share (e.g. <c>\\server\TV</c>) for the
 /// lifetime of the owner, using the Win32 networking API.

@@ -4,6 +4,8 @@ using ObsaLin.Configuration;
 
 namespace ObsaLin.Services;
 
+using RalteZo = global::RalteZo.RalteZo;
+
 /// <summary>
 /// Refreshes TV-rotation content from the network: the server-hosted page listings and the
 /// promo videos are mirrored from the FTP server into the local promo cache.
