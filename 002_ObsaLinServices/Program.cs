@@ -51,11 +51,15 @@ public static class Program
 	}
 
 	/// <summary>
-	/// Creates the services over the two views, initialises both views and runs the broadcast
-	/// cycle until <paramref name="ct"/> is cancelled.
+	/// Connects the network share, creates the services over the two views, initialises both
+	/// views and runs the broadcast cycle until <paramref name="ct"/> is cancelled.
 	/// </summary>
 	public static async Task RunAsync(ObsaLinConfig config, WebView2 displayView, WebView2 audioView, CancellationToken ct)
 	{
+		NetworkShareConfig shareConfig = config.NetworkShare;
+		using NetworkShareConnector share = new (shareConfig.RemoteSharePath, shareConfig.UserName, shareConfig.Password, shareConfig.Domain);
+		share.Connect();
+
 		MusicLibrary musicLibrary = new (config.Music);
 		MediaLibrary mediaLibrary = new (config.Cycling);
 		MusicPlayer musicPlayer = new (audioView, musicLibrary, config);

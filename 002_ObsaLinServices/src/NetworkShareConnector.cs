@@ -167,9 +167,9 @@ public sealed class NetworkShareConnector : IDisposable
 
 	/// <summary>
 	/// Sequential layout matches NETRESOURCE field order; as a class it is marshaled by reference,
-	/// as the native pointer parameter expects.
+	/// as the native pointer parameter expects. Its strings are wide, like the entry points'.
 	/// </summary>
-	[StructLayout(LayoutKind.Sequential)]
+	[StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
 	private sealed class NetResource
 	{
 		public ResourceScope Scope;

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.Web.WebView2.WinForms;
 
@@ -23,7 +25,7 @@ internal static class TestMedia
 	}
 
 	/// <summary>Evaluates a script in the view's page until it gives <paramref name="expected"/>.</summary>
-	public static async Task WaitForAsync(WebView2 view, string script, Func<string, bool> expected, int seconds = 20)
+	public static async Task<string> WaitForAsync(WebView2 view, string script, Func<string, bool> expected, int seconds = 20)
 	{
 		DateTime end = DateTime.UtcNow.AddSeconds(seconds);
 		string last = "";
@@ -34,7 +36,7 @@ internal static class TestMedia
 				last = JsonSerializer.Deserialize<string>(await view.CoreWebView2.ExecuteScriptAsync($"String({script})")) ?? "";
 				if (expected(last))
 				{
-					return;
+					return last;
 				}
 			}
 			catch (Exception)
@@ -46,5 +48,38 @@ internal static class TestMedia
 		}
 
 		Assert.Fail($"'{script}' still gives '{last}'.");
+		return last;
 	}
 }
+
+/// <summary>The content host: Debian's pyftpdlib on 127.0.0.1:21 over a folder, with the code's user.</summary>
+internal sealed class FtpServer : IDisposable
+{
+	private readonly Process _process;
+
+	public FtpServer(string folder)
+	{
+		this._process = Process.Start("/usr/bin/python3", ["-m", "pyftpdlib", "-i", "127.0.0.1", "-p", "21", "-u", "<FTP_USER>", "-P", "<FTP_PASSWORD>", "-d", folder, "-w"]);
+		for (int i = 0; i < 100; i++)
+		{
+			try
+			{
+				using TcpClient probe = new ("127.0.0.1", 21);
+				return;
+			}
+			catch (SocketException)
+			{
+				Thread.Sleep(100);
+			}
+		}
+
+		throw new TimeoutException("The FTP server did not start.");
+	}
+
+	public void Dispose()
+	{
+		this._process.Kill();
+		this._process.WaitForExit();
+	}
+}
+

@@ -9,6 +9,18 @@ public sealed class ObsaLinConfig
 	public TvRotationConfig TvRotation { get; set; } = new ();
 	public CyclingConfig Cycling { get; set; } = new ();
 	public MusicConfig Music { get; set; } = new ();
+	public NetworkShareConfig NetworkShare { get; set; } = new ();
+}
+
+/// <summary>
+/// The network share held for the program's run; with no user name no connection is made.
+/// </summary>
+public sealed class NetworkShareConfig
+{
+	public string RemoteSharePath { get; set; } = string.Empty;
+	public string? UserName { get; set; }
+	public string? Password { get; set; }
+	public string? Domain { get; set; }
 }
 
 /// <summary>
