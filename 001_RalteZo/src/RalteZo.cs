@@ -205,11 +205,11 @@ namespace RalteZo {
         /// </summary>
         public static IReadOnlyList<DivisionIDEnum> DivisionsForTopic(RestrictToTopicEnum topic) => topic switch
         {
-            RestrictToTopicEnum.Camogie => new[] { DivisionIDEnum.Camogie_A, DivisionIDEnum.Camogie_B, DivisionIDEnum.Camogie_C, DivisionIDEnum.Camogie_D },
-            RestrictToTopicEnum.Hurling => new[] { DivisionIDEnum.Hurling_A, DivisionIDEnum.Hurling_B, DivisionIDEnum.Hurling_C, DivisionIDEnum.Hurling_D },
-            RestrictToTopicEnum.Football => new[] { DivisionIDEnum.Football_A, DivisionIDEnum.Football_B, DivisionIDEnum.Football_C, DivisionIDEnum.Football_D },
-            RestrictToTopicEnum.LadiesFootball => new[] { DivisionIDEnum.LadiesFootball_A, DivisionIDEnum.LadiesFootball_B, DivisionIDEnum.LadiesFootball_C, DivisionIDEnum.LadiesFootball_D },
-            RestrictToTopicEnum.Camogie_or_LadiesFootball => new[] { DivisionIDEnum.Camogie_A, DivisionIDEnum.Camogie_B, DivisionIDEnum.Camogie_C, DivisionIDEnum.Camogie_D, DivisionIDEnum.LadiesFootball_A, DivisionIDEnum.LadiesFootball_B, DivisionIDEnum.LadiesFootball_C, DivisionIDEnum.LadiesFootball_D },
+            RestrictToTopicEnum.Camogie => new[] { DivisionIDEnum.Camogie_A, DivisionIDEnum.Camogie_B, DivisionIDEnum.Camogie_C, DivisionIDEnum.Camogie_D, DivisionIDEnum.Camogie_Senior, DivisionIDEnum.Camogie_Intermediate },
+            RestrictToTopicEnum.Hurling => new[] { DivisionIDEnum.Hurling_A, DivisionIDEnum.Hurling_B, DivisionIDEnum.Hurling_C, DivisionIDEnum.Hurling_D, DivisionIDEnum.Hurling_Senior, DivisionIDEnum.Hurling_Intermediate },
+            RestrictToTopicEnum.Football => new[] { DivisionIDEnum.Football_A, DivisionIDEnum.Football_B, DivisionIDEnum.Football_C, DivisionIDEnum.Football_D, DivisionIDEnum.Football_Senior, DivisionIDEnum.Football_Intermediate },
+            RestrictToTopicEnum.LadiesFootball => new[] { DivisionIDEnum.LadiesFootball_A, DivisionIDEnum.LadiesFootball_B, DivisionIDEnum.LadiesFootball_C, DivisionIDEnum.LadiesFootball_D, DivisionIDEnum.LadiesFootball_Senior, DivisionIDEnum.LadiesFootball_Intermediate },
+            RestrictToTopicEnum.Camogie_or_LadiesFootball => new[] { DivisionIDEnum.Camogie_A, DivisionIDEnum.Camogie_B, DivisionIDEnum.Camogie_C, DivisionIDEnum.Camogie_D, DivisionIDEnum.Camogie_Senior, DivisionIDEnum.Camogie_Intermediate, DivisionIDEnum.LadiesFootball_A, DivisionIDEnum.LadiesFootball_B, DivisionIDEnum.LadiesFootball_C, DivisionIDEnum.LadiesFootball_D, DivisionIDEnum.LadiesFootball_Senior, DivisionIDEnum.LadiesFootball_Intermediate },
             _ => Array.Empty<DivisionIDEnum>()
         };
 
@@ -412,7 +412,7 @@ namespace RalteZo {
                         msg = " ThreadID (" + Thread.CurrentThread.ManagedThreadId.ToString() + "." + Thread.CurrentThread.Name + "): " + msg;
 
                     msg = "Message = " + msg + Environment.NewLine;
-                    msg = msg + ">>> " + MyStackTrace.GetFrame(1)?.GetFileLineNumber().ToString() + "." + MyStackFrame.GetMethod()?.Name + " > LINE:" + Convert.ToString(MyStackFrame.GetFileLineNumber());
+                    msg = msg + ">>> " + MyStackTrace.GetFrame(1)?.GetFileName() + "." + MyStackFrame.GetMethod()?.Name + " > LINE:" + Convert.ToString(MyStackFrame.GetFileLineNumber());
                 }
 
                 if (MyEx.Message != "")

@@ -72,10 +72,8 @@ public sealed class NetworkShareConnector : IDisposable
 
 		if (result is ErrorSessionCredentialConflict || result is ErrorAlreadyAssigned)
 		{
-			// A session with the server already exists; treat the share as connected so that
-			// Dispose still closes it.
-			this._connected = true;
-			// Returns false because this call created no connection.
+			// A session with the server already exists. This call created no connection, so it
+			// stays unmarked and Dispose leaves the other session's connection open.
 			return false;
 		}
 

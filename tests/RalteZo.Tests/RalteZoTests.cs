@@ -40,9 +40,10 @@ public class RalteZoTests
     [Fact]
     public void TopicRules()
     {
-        Assert.Equal(8, DivisionsForTopic(RestrictToTopicEnum.Camogie_or_LadiesFootball).Count);
+        Assert.Equal(12, DivisionsForTopic(RestrictToTopicEnum.Camogie_or_LadiesFootball).Count);
         Assert.True(TopicAllowsDivision(RestrictToTopicEnum.Hurling, DivisionIDEnum.Hurling_D));
-        Assert.False(TopicAllowsDivision(RestrictToTopicEnum.Hurling, DivisionIDEnum.Hurling_Senior));
+        Assert.True(TopicAllowsDivision(RestrictToTopicEnum.Camogie, DivisionIDEnum.Camogie_Senior));
+        Assert.True(TopicAllowsDivision(RestrictToTopicEnum.Camogie_or_LadiesFootball, DivisionIDEnum.LadiesFootball_Intermediate));
         Assert.Equal(RestrictToTopicEnum.LadiesFootball, SportForDivision(DivisionIDEnum.LadiesFootball_Senior));
         Assert.Null(SportForDivision(DivisionIDEnum.Handball));
     }
