@@ -9,7 +9,7 @@ namespace ObsaLin;
 
 /// <summary>
 /// The start: reads the settings, creates the views and services and runs the broadcast cycle
-/// until Ctrl+C or SIGTERM (ADR-4).
+/// until Ctrl+C or SIGTERM.
 /// </summary>
 public static class Program
 {

@@ -42,9 +42,9 @@ namespace ObsaLin.Services
         }
 
         /// <summary>
-        /// The endless broadcast cycle (ADR-2, issue #13), in the stations' own order (ADR-14):
+        /// The endless broadcast cycle, in the stations' own order:
         ///   logo → music → [page, hype video, music] × N pages → promo video → extra pages,
-        ///   swept by ONE music pass → rare recent-hit hype-video block (ADR-1) → immediately
+        ///   swept by ONE music pass → rare recent-hit hype-video block → immediately
         ///   back to the logo. There is no separate advertisement step: the promo video *is* the
         ///   station's ad. Every segment waits for <i>actual</i> completion before the next one
         ///   starts (video "ended" event / real page load), so nothing can overlap.
@@ -63,18 +63,18 @@ namespace ObsaLin.Services
 
                     // Even cycles allow a hype video between pages, odd ones do not; the
                     // end-of-cycle block runs in every cycle.
-                    bool hypeBetweenPages = _cycleNumber % 2 == 0;   // alternate hype-video placement (ADR-14)
+                    bool hypeBetweenPages = _cycleNumber % 2 == 0;   // alternate hype-video placement
 
                     await ShowLogoAsync(cancellationToken);          // logo + a music pass covering it and the first pages
                     await RunTvPagesAsync(hypeBetweenPages, cancellationToken);
-                    await PlayPromoVideoAsync(cancellationToken);    // the promo video is the mid-cycle ad (ADR-14)
+                    await PlayPromoVideoAsync(cancellationToken);    // the promo video is the mid-cycle ad
                     await RunTvExtraPagesAsync(cancellationToken);
                     await RunHypeBlockAsync(cancellationToken);      // last in the cycle, right before the logo returns
                 }
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
-                // Cycle stopped at application close (ADR-4) – not an error.
+                // Cycle stopped at application close – not an error.
             }
             catch (Exception ex)
             {
@@ -87,7 +87,7 @@ namespace ObsaLin.Services
         private async Task ShowLogoAsync(CancellationToken ct)
         {
             int seconds = Math.Max(1, _config.TvRotation.LogoSeconds);
-            // One music pass covers the logo and the whole first run of static pages (ADR-14).
+            // One music pass covers the logo and the whole first run of static pages.
             double windowSeconds = seconds + EstimateStaticPagesSeconds(_remoteContent.TvPageUrls.Count);
             // The music window opens before the logo is shown so the music starts together with
             // the logo.
@@ -99,9 +99,9 @@ namespace ObsaLin.Services
         }
 
         /// <summary>
-        /// Steps 3–5: every /LocalContentServer/TV page in turn, with optionally one rare
+        /// Every /LocalContentServer/TV page in turn, with optionally one rare
         /// recent-hit hype video between two consecutive pages, and one music pass spanning
-        /// the estimated run (the pages are side by side – ADR-12, none is an ad).
+        /// the estimated run (the pages are side by side, none is an ad).
         /// </summary>
         private async Task RunTvPagesAsync(bool hypeBetweenPages, CancellationToken ct)
         {
@@ -134,7 +134,7 @@ namespace ObsaLin.Services
         }
 
         /// <summary>
-        /// Step 6: the station promo video (ADR-13, the project owner has no other
+        /// The station promo video (the project owner has no other
         /// advertisements) played full length, music paused around it.
         /// </summary>
         private async Task PlayPromoVideoAsync(CancellationToken ct)
@@ -165,7 +165,7 @@ namespace ObsaLin.Services
         }
 
         /// <summary>
-        /// Step 7: the remaining (non-index) pages that cycled after the promo video (ADR-11) –
+        /// The remaining (non-index) pages that cycled after the promo video –
         /// one music pass spanning them, same as any other TV-page run.
         /// </summary>
         private async Task RunTvExtraPagesAsync(CancellationToken ct)
@@ -184,8 +184,8 @@ namespace ObsaLin.Services
         }
 
         /// <summary>
-        /// Step 9: a rare block of hype videos from the most recent song-reference period
-        /// (ADR-1), music paused around them. Skips (leaving the carried period in place) if
+        /// A rare block of hype videos from the most recent song-reference period,
+        /// music paused around them. Skips (leaving the carried period in place) if
         /// none of the candidates is rested – the rest period (<see cref="TvRotationConfig.HypeNoRepeatMinutes"/>)
         /// makes the block genuinely rare.
         /// </summary>
@@ -215,7 +215,7 @@ namespace ObsaLin.Services
         /// Picks up to <paramref name="count"/> hype videos from the current most-recent period,
         /// skipping any shown within <see cref="TvRotationConfig.HypeNoRepeatMinutes"/>. Only
         /// called when a block is actually going to air, so a skipped candidate set never
-        /// rolls the ADR-1 period (the config's <c>RecentSongWindow</c> is wall-clock hours).
+        /// rolls the most recent period (the config's <c>RecentSongWindow</c> is wall-clock hours).
         /// </summary>
         private IReadOnlyList<HypeVideoItem> TryPickHypeVideos(int count)
         {
@@ -260,7 +260,7 @@ namespace ObsaLin.Services
         // ---------------------------------------------------------------------
 
         /// <summary>
-        /// Shows the blank display for the configured inter-media gap (ADR-5). Called before
+        /// Shows the blank display for the configured inter-media gap. Called before
         /// each new media item; skipped for the very first one of the run.
         /// </summary>
         private async Task PauseBetweenMediaAsync(CancellationToken ct)
@@ -294,7 +294,7 @@ namespace ObsaLin.Services
         }
 
         /// <summary>
-        /// Plays a video and waits for its actual <c>ended</c> event (issue #13: wait for the
+        /// Plays a video and waits for its actual <c>ended</c> event (wait for the
         /// video to finish, never a fixed sleep), bounded by
         /// <see cref="CyclingConfig.MaxHypeVideoSeconds"/> so a broken file or a swallowed
         /// error event can never stall the whole cycle.
@@ -342,7 +342,7 @@ namespace ObsaLin.Services
         }
 
         // ---------------------------------------------------------------------
-        // Music window (ADR-14: ONE Start/Pause pass spanning each block, sized from
+        // Music window (ONE Start/Pause pass spanning each block, sized from
         // statically-known durations only)
         // ---------------------------------------------------------------------
 
@@ -368,7 +368,7 @@ namespace ObsaLin.Services
 
         /// <summary>
         /// Duration estimate for a run of static web pages (a logo, TV pages): the media
-        /// library does not measure light pages (ADR-14). Only sizes a music pass.
+        /// library does not measure light pages. Only sizes a music pass.
         /// </summary>
         private double EstimateStaticPagesSeconds(int pageCount)
         {

@@ -6,7 +6,7 @@ namespace ObsaLin.Services
 
     /// <summary>
     /// One reportable video: where the file lives (under <c>MediaBaseFolder</c>) plus its
-    /// parsed naming fields (ADR-3).
+    /// parsed naming fields.
     /// </summary>
     /// <param name="FilePath">Absolute path to the video file.</param>
     /// <param name="Topic">Song/Playoffs/GameVideo/Other, from the file naming convention.</param>

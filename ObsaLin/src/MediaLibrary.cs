@@ -6,7 +6,7 @@ using RalteZo = global::RalteZo.RalteZo;
 
 /// <summary>
 /// The hype videos: the .mp4 files under <see cref="CyclingConfig.MediaBaseFolder"/> with their
-/// naming fields (ADR-3), the most recent period (ADR-1) and the plays during this run.
+/// naming fields, the most recent period and the plays during this run.
 /// </summary>
 public sealed class MediaLibrary
 {
