@@ -9,9 +9,9 @@ namespace ObsaLin.Services
     /// parsed naming fields.
     /// </summary>
     /// <param name="FilePath">Absolute path to the video file.</param>
-    /// <param name="Topic">Song/Playoffs/GameVideo/Other, from the file naming convention.</param>
-    /// <param name="IndividualTeam">Team abbreviation for GameVideo clips, otherwise null.</param>
-    /// <param name="Division">League division for GameVideo clips, otherwise null/Unknown.</param>
+    /// <param name="Topic">The topic restriction, from the file naming convention.</param>
+    /// <param name="IndividualTeam">Team name for Individual_Team clips, otherwise null.</param>
+    /// <param name="Division">League division for Individual_Team clips, otherwise null.</param>
     /// <param name="SourceSong">Normalized source song name, for reporting/debugging only.</param>
     public sealed record HypeVideoItem(
         string FilePath,
